@@ -38,8 +38,9 @@ public static class Program
         if (args.Contains("--cli"))
         {
             // -1 attaches to the parent process's console. If there is none, the call fails and
-            // the output goes nowhere, but the run goes on.
-            AttachConsole(-1);
+            // the output goes nowhere, but the run goes on. Only Windows has kernel32; elsewhere
+            // the console is already there.
+            if (OperatingSystem.IsWindows()) AttachConsole(-1);
             return Cli.RunAsync(args).GetAwaiter().GetResult();
         }
         var builder = AppBuilder.Configure(() => new App(args)).UsePlatformDetect().LogToTrace();
