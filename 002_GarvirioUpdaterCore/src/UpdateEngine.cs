@@ -39,7 +39,7 @@ public sealed class UpdateEngine : IDisposable
     /// <summary>Patterns such as system_en/*.ini, matched case-insensitively with * and ? as wildcards.</summary>
     public HashSet<string> Ignore { get; } = new();
 
-    public bool IsClientInstalled => File.Exists(Full("system_en/l2.exe"));
+    public bool IsClientInstalled => File.Exists(InClient("system_en/l2.exe"));
 
     private string StateDir => Path.Combine(ClientDir, "_updater");
     private string RecordFile => Path.Combine(StateDir, "verified.json");
@@ -62,7 +62,7 @@ public sealed class UpdateEngine : IDisposable
         {
             _progress.Report(new UpdateStatus(Loc.Get("verifying"), (double)i / files.Count));
             var f = files[i];
-            var info = new FileInfo(Full(f.Path));
+            var info = new FileInfo(InClient(f.Path));
             if (!info.Exists || info.Length != f.Size) { wanted.Add(f); continue; }
             var v = !fullCheck && old.TryGetValue(f.Path, out var r) && r.Size == info.Length && r.Time == info.LastWriteTimeUtc
                 ? r
@@ -90,7 +90,7 @@ public sealed class UpdateEngine : IDisposable
                 _progress.Report(new UpdateStatus(message, (double)(done + n) / Math.Max(1, total), f.Path + meter.Describe(total - done - n)));
             }, ct);
             done += f.Size;
-            var target = Full(f.Path);
+            var target = InClient(f.Path);
             Replace(f.Path, () =>
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
@@ -101,9 +101,9 @@ public sealed class UpdateEngine : IDisposable
 
         // 4. Deleted paths.
         var deleted = 0;
-        foreach (var d in m.Deleted.Where(d => !IsIgnored(d) && File.Exists(Full(d))))
+        foreach (var d in m.Deleted.Where(d => !IsIgnored(d) && File.Exists(InClient(d))))
         {
-            Replace(d, () => File.Delete(Full(d)));
+            Replace(d, () => File.Delete(InClient(d)));
             deleted++;
         }
 
@@ -180,7 +180,7 @@ public sealed class UpdateEngine : IDisposable
 
     public void Dispose() => _http.Dispose();
 
-    private string Full(string path) => Path.Combine(ClientDir, path);
+    private string InClient(string path) => Path.Combine(ClientDir, path);
 
     private bool IsIgnored(string path) => Ignore.Any(p =>
         Regex.IsMatch(path, "^" + Regex.Escape(p).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase));

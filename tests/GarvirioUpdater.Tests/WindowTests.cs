@@ -160,7 +160,8 @@ public class WindowTests
         using var site = new Site();
         var w = Open("--dir", site.Game);
         await UntilShows(w, "RETRY");
-        Assert.True(Shows(w, "Error: " + Loc.Get("err_nourl")));
+        var status = Texts(w).Single(t => t.Text == "Error: " + Loc.Get("err_nourl"));
+        Assert.Equal(Avalonia.Media.Color.Parse("#E07A6A"), ((Avalonia.Media.ISolidColorBrush)status.Foreground!).Color);
         Assert.Contains("updater.json", File.ReadAllText(site.InGame("_updater/updater.log")));
     }
 }
