@@ -90,6 +90,9 @@ public sealed class MainWindow : Window
 
     private bool _newsLoaded;
 
+    // Counts news loads; a load whose number is no longer the latest drops its result.
+    private int _newsLoad;
+
 
 
     private Mode _mode;
@@ -2049,6 +2052,8 @@ public sealed class MainWindow : Window
 
     {
 
+        var load = ++_newsLoad;
+
         // Old cards are cleared at once. A fresh load always starts from an empty grid.
         _news.Children.Clear();
 
@@ -2068,6 +2073,9 @@ public sealed class MainWindow : Window
 
             var feed = await NewsFeed.FetchAsync(_http, url, timeout.Token);
 
+            // A newer load (a language change) started meanwhile and owns the grid now.
+            if (load != _newsLoad) return;
+
             // At most three items are shown, one per column of the three-column grid.
             foreach (var item in feed.Items.Take(3)) _news.Children.Add(NewsCard(item));
 
@@ -2078,6 +2086,8 @@ public sealed class MainWindow : Window
         catch
 
         {
+
+            if (load != _newsLoad) return;
 
             // The grid is cleared again because some cards may have been added before the failure.
             _news.Children.Clear();

@@ -165,6 +165,8 @@ public static class Cli
             Console.WriteLine("Cliente: " + cfg.ClientDir);
 
             string? lastMsg = null;
+            // True while the console line holds in-place progress with no newline after it.
+            var inPlace = false;
             var progress = new SyncProgress(s =>
             {
                 // Fraction runs 0 to 1 and is shown as a percentage with one decimal, padded to
@@ -175,13 +177,17 @@ public static class Cli
                 // a carriage return.
                 if (s.Message != lastMsg || s.Fraction is null or 1)
                 {
+                    // An open in-place line is ended first, so this one starts on its own.
+                    if (inPlace) Console.WriteLine();
                     Console.WriteLine($"{pct}{s.Message} {s.Detail}");
+                    inPlace = false;
                 }
                 else
                 {
                     // The padding to 100 columns blanks out leftovers from a longer previous line
                     // that would otherwise remain after the carriage return.
                     Console.Write($"\r{pct}{s.Message} {Trunc(s.Detail)}".PadRight(100));
+                    inPlace = true;
                 }
                 lastMsg = s.Message;
             });
