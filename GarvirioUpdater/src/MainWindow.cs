@@ -181,7 +181,7 @@ public sealed class MainWindow : Window
 
     private readonly UniformGrid _news = new() { Columns = 3, Height = 120, Margin = new Thickness(-5, 0) };
 
-    private readonly Avalonia.Controls.Control _play;
+    private readonly Control _play;
 
     private readonly TextBlock _playText = new()
     {
@@ -203,9 +203,9 @@ public sealed class MainWindow : Window
 
     };
 
-    private readonly Avalonia.Controls.Control _fullCheck;
-    private readonly Avalonia.Controls.Control _community;
-    private readonly Avalonia.Controls.Control _settings;
+    private readonly Control _fullCheck;
+    private readonly Control _community;
+    private readonly Control _settings;
     private readonly Grid _overlay = new() { IsVisible = false, Background = Brush.Parse("#B0000000") };
 
 
@@ -478,7 +478,7 @@ public sealed class MainWindow : Window
             // The walk goes up from the pressed element toward the bar. Any ancestor tagged
             // "click", such as a language label or a window button, keeps its own tap, and the
             // press does not start a window drag.
-            for (var v = e.Source as Avalonia.Visual; v is not null && v != bar; v = v.GetVisualParent())
+            for (var v = e.Source as Visual; v is not null && v != bar; v = v.GetVisualParent())
 
             {
 
@@ -1574,7 +1574,7 @@ public sealed class MainWindow : Window
             // others.
             var bytes = await _http.GetByteArrayAsync(url, timeout.Token);
 
-            target.Source = new Bitmap(new System.IO.MemoryStream(bytes));
+            target.Source = new Bitmap(new MemoryStream(bytes));
 
         }
 
@@ -1629,9 +1629,9 @@ public sealed class MainWindow : Window
         // words drop to 24pt so they fit the 300-wide emblem.
         _playText.FontSize = _playText.Text.Length <= 6 ? 34 : 24;
 
-        ((InputElement)_play).IsEnabled = mode != Mode.Busy;
+        _play.IsEnabled = mode != Mode.Busy;
 
-        ((InputElement)_fullCheck).IsEnabled = mode != Mode.Busy;
+        _fullCheck.IsEnabled = mode != Mode.Busy;
 
     }
 
@@ -1966,11 +1966,11 @@ public sealed class MainWindow : Window
 
         {
 
-            var log = System.IO.Path.Combine(_cfg.ClientDir, "_updater", "updater.log");
+            var log = Path.Combine(_cfg.ClientDir, "_updater", "updater.log");
 
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(log)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(log)!);
 
-            System.IO.File.AppendAllText(log, $"[{DateTime.Now:s}] {ex}\n");
+            File.AppendAllText(log, $"[{DateTime.Now:s}] {ex}\n");
 
         }
 
