@@ -52,7 +52,7 @@ public sealed class UpdateEngine : IDisposable
 
     public async Task<UpdateResult> UpdateAsync(Manifest m, CancellationToken ct, bool fullCheck)
     {
-        // 1. Verify. The normal check trusts the record for a file whose size and time are
+        // Verify. The normal check trusts the record for a file whose size and time are
         // unchanged; the full check hashes every file, which repairs a file damaged in place.
         var old = LoadRecord();
         var record = new Dictionary<string, Verified>();
@@ -71,12 +71,12 @@ public sealed class UpdateEngine : IDisposable
             if (v.Sha256 != f.Sha256) wanted.Add(f);
         }
 
-        // 2. Space.
+        // Space.
         var total = wanted.Sum(f => f.Size);
         Directory.CreateDirectory(StateDir);
         EnsureSpace(total);
 
-        // 3. Download each object, then move it over its target.
+        // Download each object, then move it over its target.
         var meter = new SpeedMeter();
         long done = 0;
         for (var i = 0; i < wanted.Count; i++)
@@ -99,7 +99,7 @@ public sealed class UpdateEngine : IDisposable
             record[f.Path] = new Verified(f.Size, File.GetLastWriteTimeUtc(target), f.Sha256);
         }
 
-        // 4. Deleted paths.
+        // Deleted paths.
         var deleted = 0;
         foreach (var d in m.Deleted.Where(d => !IsIgnored(d) && File.Exists(InClient(d))))
         {
@@ -107,7 +107,7 @@ public sealed class UpdateEngine : IDisposable
             deleted++;
         }
 
-        // 5. Record what was verified and written.
+        // Record what was verified and written.
         File.WriteAllText(RecordFile, JsonSerializer.Serialize(record, Manifest.Json));
         _progress.Report(new UpdateStatus(Loc.Get("ready"), 1));
         return new UpdateResult(wanted.Count, deleted, total);
