@@ -669,7 +669,7 @@ public sealed class MainWindow : Window
 
         var head = new DockPanel();
 
-        var title = L(new TextBlock { FontSize = 13, LetterSpacing = 3, Foreground = TextMain, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 12, 0) }, "news", "");
+        var title = Localized(new TextBlock { FontSize = 13, LetterSpacing = 3, Foreground = TextMain, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 12, 0) }, "news", "");
 
         DockPanel.SetDock(title, Dock.Left);
 
@@ -711,7 +711,7 @@ public sealed class MainWindow : Window
 
         left.Children.Add(statusRow);
 
-        var grid2 = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        var barRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
 
         var bar = new Border
 
@@ -733,13 +733,13 @@ public sealed class MainWindow : Window
 
         };
 
-        grid2.Children.Add(bar);
+        barRow.Children.Add(bar);
 
         Grid.SetColumn(_percent, 1);
 
-        grid2.Children.Add(_percent);
+        barRow.Children.Add(_percent);
 
-        left.Children.Add(grid2);
+        left.Children.Add(barRow);
 
         left.Children.Add(_detail);
 
@@ -782,13 +782,13 @@ public sealed class MainWindow : Window
 
         var panel = new StackPanel { Spacing = 10 };
 
-        panel.Children.Add(L(new TextBlock { FontSize = 20, LetterSpacing = 4, Foreground = Gold }, "settings", ""));
+        panel.Children.Add(Localized(new TextBlock { FontSize = 20, LetterSpacing = 4, Foreground = Gold }, "settings", ""));
 
         panel.Children.Add(Label("s_folder"));
 
         panel.Children.Add(new SelectableTextBlock { Text = _cfg.ClientDir, Foreground = TextMain, TextWrapping = TextWrapping.Wrap, FontFamily = Body });
 
-        panel.Children.Add(L(new TextBlock { Foreground = TextMuted, FontSize = 12, TextWrapping = TextWrapping.Wrap, FontFamily = Body }, "s_help", ""));
+        panel.Children.Add(Localized(new TextBlock { Foreground = TextMuted, FontSize = 12, TextWrapping = TextWrapping.Wrap, FontFamily = Body }, "s_help", ""));
 
         panel.Children.Add(Label("s_language"));
 
@@ -870,7 +870,7 @@ public sealed class MainWindow : Window
 
         var tb = new TextBlock { FontSize = 11, LetterSpacing = 2, Foreground = TextMuted, Margin = new Thickness(0, 0, 0, 2) };
 
-        return L(tb, key);
+        return Localized(tb, key);
 
     }
 
@@ -881,7 +881,7 @@ public sealed class MainWindow : Window
     /// SetLanguage replays every action, and the list only grows, which is acceptable because the
     /// labels are built once.
     /// </summary>
-    private TextBlock L(TextBlock tb, string key, string prefix = "")
+    private TextBlock Localized(TextBlock tb, string key, string prefix = "")
 
     {
 
@@ -1372,7 +1372,7 @@ public sealed class MainWindow : Window
 
 
 
-        var label = L(new TextBlock { FontSize = 12, LetterSpacing = 2, Foreground = TextMain, VerticalAlignment = VerticalAlignment.Center
+        var label = Localized(new TextBlock { FontSize = 12, LetterSpacing = 2, Foreground = TextMain, VerticalAlignment = VerticalAlignment.Center
         }, key, icon);
 
 

@@ -246,12 +246,12 @@ public static class Cli
     /// bien (notificaciones a destiempo y la barra en la consola del padre).</summary>
     private sealed class SyncProgress(Action<UpdateStatus> onReport) : IProgress<UpdateStatus>
     {
-        private readonly Lock _l = new();
+        private readonly Lock _lock = new();
         public void Report(UpdateStatus value)
         {
             // The lock keeps reports from several threads from interleaving their writes and
             // guards the shared lastMsg from concurrent use.
-            lock (_l)
+            lock (_lock)
             {
                 onReport(value);
             }

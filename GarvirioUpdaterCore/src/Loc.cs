@@ -11,7 +11,7 @@ namespace Garvirio.Updater.Core;
 public static class Loc
 {
     /// <summary>
-    /// Every entry in T has one value per language, in this order, so adding a language means
+    /// Every entry in Table has one value per language, in this order, so adding a language means
     /// extending every row or Get will index past the end.
     /// </summary>
     public static readonly string[] Languages = ["en", "pt", "es"];
@@ -21,7 +21,7 @@ public static class Loc
     public static readonly string[] LanguageNames = ["EN", "PT", "ES"];
 
     /// <summary>
-    /// Index into Languages and into each row of T. It starts at 0, so English is the default until
+    /// Index into Languages and into each row of Table. It starts at 0, so English is the default until
     /// LoadPrefs or a setter changes it.
     /// </summary>
     private static int _idx;
@@ -36,7 +36,7 @@ public static class Loc
     public static string Get(string key, params object[] args)
     {
         // A missing key returns the key itself, so a typo shows up on screen instead of throwing.
-        if (!T.TryGetValue(key, out var s)) return key;
+        if (!Table.TryGetValue(key, out var s)) return key;
         var t = s[_idx];
         // Formatting uses the invariant culture, so numbers in {0}-style slots do not change shape
         // with the machine's locale. Strings are formatted only when arguments are given, so
@@ -79,7 +79,7 @@ public static class Loc
     /// <summary>
     /// Rows are indexed by _idx, so each array must hold exactly Languages.Length entries.
     /// </summary>
-    private static readonly Dictionary<string, string[]> T = new()
+    private static readonly Dictionary<string, string[]> Table = new()
     {
         ["checking"]      = ["Checking for updates...", "Procurando atualizações...", "Buscando actualizaciones..."],
         ["verifying"]     = ["Verifying files...", "Verificando arquivos...", "Verificando archivos..."],
